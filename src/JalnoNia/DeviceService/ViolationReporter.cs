@@ -67,9 +67,10 @@ namespace JalnoNia.DeviceService
 					}
 				}
 			}
-			catch (OperationCanceledException) when (stopping.IsCancellationRequested)
+			catch (Exception) when (stopping.IsCancellationRequested)
 			{
-				// Disposed; what is still queued is given up.
+				// Disposed, which may also end a post with the client disposed under it; what is
+				// still queued is given up.
 			}
 		}
 
