@@ -148,7 +148,8 @@ namespace JalnoNia.DeviceService.Tests
 		[Fact]
 		public void ConsoleProcessIsRefused()
 		{
-			File.WriteAllLines($"{host.Home}/console.jsonl", [Arm(new BusListener(), 600), Ping, "{"]);
+			using var bus = new BusListener();
+			File.WriteAllLines($"{host.Home}/console.jsonl", [Arm(bus, 600), Ping, "{"]);
 			var windowsHome = "Z:" + host.Home.Replace('/', '\\');
 			host.Run($@"wine '{windowsHome}\agent\Agent.exe' '{windowsHome}\console.jsonl' > {host.Home}/console.txt");
 			var replies = File.ReadAllLines($"{host.Home}/console.txt")
