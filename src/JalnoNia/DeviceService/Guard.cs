@@ -4,7 +4,7 @@
  * slices and polls their service state between waits. Each entry fires at most once, turning an
  * exit, a non-running state, a vanished service or a changed process ID into a forensics finding
  * handed to Reaction. The agent's entry also gets a ping-age check, reported once. Dispose stops
- * the thread before releasing the handles and the service status reader.
+ * the thread, and releases the handles and the service status reader only once it has ended.
  */
 using System.Diagnostics;
 
@@ -239,14 +239,15 @@ namespace JalnoNia.DeviceService
 
 		/// <summary>
 		/// Waits up to 2 seconds, four poll intervals, for the thread before releasing the handles
-		/// it waits on.
+		/// it waits on. A thread still busy after that, say in a slow investigation, may use them
+		/// yet, so they are then left open rather than closed under it.
 		/// </summary>
 		public void Dispose()
 		{
 			stopped = true;
 
-			if (thread.IsAlive)
-				thread.Join(PollInterval * 4);
+			if (thread.IsAlive && !thread.Join(PollInterval * 4))
+				return;
 
 			foreach (var entry in entries)
 				entry.ExitHandle.Dispose();
