@@ -10,6 +10,7 @@
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.ServiceProcess;
 using System.Text.Json;
 
 using JalnoNia._Bus.DeviceService;
@@ -230,13 +231,11 @@ namespace JalnoNia.DeviceService
 
 		private DeviceServiceReply Arm(DeviceServiceArmRequest request, uint clientProcessId)
 		{
-			// The caller must be the running process of the agent service: if the agent service is
-			// running in process 4120, only a client with process ID 4120 passes, and state 4
-			// means running.
+			// The caller must be the running process of the agent service.
 			using (var scm = new Native.ServiceStatusReader())
 			{
 				var status = scm.Query(request.AgentServiceName);
-				if (clientProcessId == 0 || status is null || status.Value.CurrentState != 4 /* Running */
+				if (clientProcessId == 0 || status is null || status.Value.CurrentState != ServiceControllerStatus.Running
 					|| status.Value.ProcessId != clientProcessId)
 				{
 					Log.Warning($"Refused to arm for process {clientProcessId}: it is not the process of " +

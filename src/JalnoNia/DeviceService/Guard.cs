@@ -7,6 +7,7 @@
  * the thread, and releases the handles and the service status reader only once it has ended.
  */
 using System.Diagnostics;
+using System.ServiceProcess;
 
 using JalnoNia._Bus.DeviceService;
 using JalnoNia._Bus.Model;
@@ -50,7 +51,7 @@ namespace JalnoNia.DeviceService
 				var status = scm.Query(service.ServiceName);
 				// Services that are not running when the guard is built are logged and skipped,
 				// not reported.
-				if (status is null || status.Value.CurrentState != 4 /* Running */ || status.Value.ProcessId == 0)
+				if (status is null || status.Value.CurrentState != ServiceControllerStatus.Running || status.Value.ProcessId == 0)
 				{
 					Log.Warning($"{service.ServiceName} is not running, so it is not watched.");
 					continue;
@@ -149,9 +150,9 @@ namespace JalnoNia.DeviceService
 					Fire(entry, $"{entry.ServiceName} can no longer be found in the SCM.",
 						Native.GetExitCode(entry.ExitHandle), stoppedThroughScm: true);
 				}
-				else if (status.Value.CurrentState != 4 /* Running */)
+				else if (status.Value.CurrentState != ServiceControllerStatus.Running)
 				{
-					Fire(entry, $"{entry.ServiceName} is {StateName(status.Value.CurrentState)}.",
+					Fire(entry, $"{entry.ServiceName} is {StateName((uint)status.Value.CurrentState)}.",
 						Native.GetExitCode(entry.ExitHandle), stoppedThroughScm: true);
 				}
 				else if (status.Value.ProcessId != entry.ProcessId)

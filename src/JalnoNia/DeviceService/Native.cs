@@ -6,6 +6,7 @@
 using System.ComponentModel;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using Microsoft.Win32.SafeHandles;
 
 namespace JalnoNia.DeviceService
@@ -21,13 +22,13 @@ namespace JalnoNia.DeviceService
 		private const int ProcessBreakOnTermination = 29;
 
 		/// <summary>
-		/// SERVICE_STATUS_PROCESS; CurrentState 4 is running.
+		/// SERVICE_STATUS_PROCESS.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential)]
 		public struct ServiceStatus
 		{
 			public uint ServiceType;
-			public uint CurrentState;
+			public ServiceControllerStatus CurrentState;
 			public uint ControlsAccepted;
 			public uint Win32ExitCode;
 			public uint ServiceSpecificExitCode;
